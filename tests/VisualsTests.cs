@@ -65,7 +65,7 @@ namespace NinefoldGateMod
             Host.Start();
             var before = Object.FindObjectsOfType<NinefoldEffectEnvelope>();
             var (first, second) = Host.LinkedPair();
-            var flashes = Object.FindObjectsOfType<NinefoldEffectEnvelope>().Except(before).Where(x => x.SpawnShift != Vector3.zero);
+            var flashes = Object.FindObjectsOfType<NinefoldEffectEnvelope>().Except(before).Where(x => x.SpawnShift != Vector3.zero).ToList();
             Assert.Contains(flashes, x => (x.transform.position - first.transform.TransformPoint(PortalGeometry.ArchCenter)).magnitude < .01f);
             Assert.Contains(flashes, x => (x.transform.position - second.transform.TransformPoint(PortalGeometry.ArchCenter)).magnitude < .01f);
 
