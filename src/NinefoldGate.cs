@@ -404,11 +404,10 @@ namespace NinefoldGateMod
             texture.wrapMode = TextureWrapMode.Repeat;
             texture.filterMode = FilterMode.Bilinear;
             texture.anisoLevel = 4;
-            var t = texture;
-            t.SetPixels32(data);
-            t.Apply(true, false); // keep tiled CPU pixels for the baker
-            masonry.SetTexture(key, t);
-            tiles.Add(t);
+            texture.SetPixels32(data);
+            texture.Apply(true, false); // keep tiled CPU pixels for the baker
+            masonry.SetTexture(key, texture);
+            tiles.Add(texture);
         }
 
         /// <summary>
